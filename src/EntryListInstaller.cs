@@ -157,9 +157,9 @@ public static class EntryListInstaller
                 onProgress?.Invoke(new InstallProgress(
                     label,
                     Stage: "extracting",
-                    BytesDone: written,
-                    BytesTotal: totalBytes,
-                    BytesPerSecond: sec > 0 ? written / sec : 0));
+                    BytesDownloaded: written,
+                    TotalBytes: totalBytes,
+                    SpeedBytesPerSecond: sec > 0 ? written / sec : 0));
                 lastUpdate = now;
             }
         }

@@ -41,7 +41,7 @@ internal static class NotificationService
                 var args = ToastArguments.Parse(e.Argument);
                 // If the toast has no "kind" argument, kind stays null and is emitted as null.
                 args.TryGetValue("kind", out var kind);
-                AppTelemetry.Emit("notification_opened", properties: new[] { ("toast", kind) });
+                AppTelemetry.Emit("notification_opened", 1, new { surface = "toast", kind });
                 // Runs after telemetry, so a throwing callback never loses the recorded event.
                 onActivated();
             };

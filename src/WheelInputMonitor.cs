@@ -177,7 +177,7 @@ internal sealed class WheelInputMonitor : IDisposable
 
     private static void RescanDevices(IDirectInput8 directInput, List<DeviceContext> devices, IntPtr windowHandle)
     {
-        var connectedList = directInput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly).ToList();
+        var connectedList = directInput.GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AttachedOnly).ToList();
         var connected = connectedList.Select(x => x.InstanceGuid).ToHashSet();
 
         foreach (var removed in devices.Where(x => !connected.Contains(x.InstanceGuid)).ToList())

@@ -535,7 +535,7 @@ public sealed partial class HostBridge
             Car: request.CarModel,
             Track: request.Track,
             TrackLayout: string.IsNullOrEmpty(request.TrackLayout) ? null : request.TrackLayout,
-            CspVersion: CspVersions.ReadInstalledVersion(acPath).Id);
+            CspVersion: CspVersions.ReadInstalledVersion(acPath).Version);
         var launchContext = LaunchContext.From(p);
         var startTimeUtc = DateTime.UtcNow;
         var proc = GameLauncher.LaunchDirect(acPath);
@@ -576,7 +576,7 @@ public sealed partial class HostBridge
                     session,
                     report.Kind == "crash" ? CrashReportUploader.FindFreshReport(startTimeUtc) : null);
             },
-            onClean: () => Services.DiscordPresence.SetIdle()));
+            onIdle: () => Services.DiscordPresence.SetIdle()));
 
         return new
         {

@@ -21,7 +21,6 @@ using Microsoft.Web.WebView2.Core;
 using Vortice.DirectInput;
 using DiscordRPC;
 using SocketIOClient;
-using SocketIOClient.Transport.WebSockets;
 using System.Runtime.Versioning;
 using System.Runtime.CompilerServices;
 

@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+
+namespace WelteVia.Models;
+
+/// <summary>
+/// A server's details payload (/api/details or the legacy JSON endpoint). ServerClient binds it
+/// case-insensitively, so the property names are the wire keys.
+/// </summary>
+public sealed class ServerDetails
+{
+    public List<CarSlot> Cars { get; set; } = new();
+    public List<string> Features { get; set; } = new();
+    public string? Name { get; set; }
+    public string? Track { get; set; }
+    public int MaxClients { get; set; }
+    public int CurrentSessionIndex { get; set; }
+    public List<int>? SessionTypes { get; set; }
+    public List<int>? Durations { get; set; }
+    public bool Password { get; set; }
+    public bool Timed { get; set; }
+    public bool Pit { get; set; }
+    public int Inverted { get; set; }
+    public long Until { get; set; }
+}
