@@ -26,13 +26,13 @@ public sealed partial class HostBridge
             case "app.checkForUpdate":
             {
                 var current = AssemblyVersion();
-                var check = await UpdateService.CheckAsync(current);
-                if (check.Available && check.Version is { } newer)
+                var newer = await UpdateService.CheckAsync(current);
+                if (newer != null)
                 {
                     _latestUpdateVersion = newer;
                     MaybeNotifyUpdate(newer);
                 }
-                return new { current, available = check.Available, version = check.Version };
+                return new { current, available = newer != null, version = newer };
             }
             case "app.installUpdate":
                 // The launcher's own executable, never a path from the page.
@@ -202,13 +202,13 @@ public sealed partial class HostBridge
             {
                 _entryList.AuthToken = GetAccessToken();
                 var ip = OptStr(p, "ip");
-                var tcpPort = ip == null ? 0 : IntParam(p, "tcpPort");
-                var ac = AcPath();
+                int? tcpPort = ip == null ? null : IntParam(p, "tcpPort");
+                var job = new EntryListJob(_entryList, _entryListDownloader, AcPath());
                 _entrylistCts?.Cancel();
                 var cts = _entrylistCts = new CancellationTokenSource();
                 try
                 {
-                    var r = await Task.Run(() => EntryListJob.RunAsync(_entryList, _entryListDownloader, ip, tcpPort, ac, EmitEntrylistProgress, cts.Token));
+                    var r = await Task.Run(() => job.RunAsync(ip, tcpPort, EmitEntrylistProgress, cts.Token));
                     return new { success = r.Success, installed = r.Installed, savedBytes = r.SavedBytes, failure = r.Failure?.ToBridge() };
                 }
                 finally
