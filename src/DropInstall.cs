@@ -36,7 +36,7 @@ public static class DropInstall
     private static readonly Dictionary<string, string> Drops = new();
     private static readonly object Gate = new();
 
-    private sealed record Route(string Prefix, string SubDir, string DestName);
+    internal sealed record Route(string Prefix, string SubDir, string DestName);
     private sealed record MergeResult(List<string> Added, List<ModRegistry.Backup> Backups, List<string> Display);
 
     // Guards against a pathological archive expanding without bound (zip bomb).
@@ -537,7 +537,7 @@ public static class DropInstall
 
     // --- Route detection ---
 
-    private static List<Route> BuildRoutes(List<string> keys, string baseName)
+    internal static List<Route> BuildRoutes(List<string> keys, string baseName)
     {
         var found = new Dictionary<string, (string Sub, int Prio)>(StringComparer.OrdinalIgnoreCase);
         foreach (var k in keys)
