@@ -422,7 +422,7 @@ public sealed class AuthService
                 SetState(resolved, tokens.AccessToken);
                 ScheduleProactiveRefresh();
             }
-            catch (OperationCanceledException) { /* user cancelled or new click superseded */ }
+            catch (OperationCanceledException) when (cts.IsCancellationRequested) { /* user cancelled or new click superseded */ }
             catch (Exception ex)
             {
                 // Errors keep the current access token but replace the whole state, including any
@@ -443,7 +443,7 @@ public sealed class AuthService
         lock (_lock) { cts = _flightCts; _flightCts = null; }
         cts?.Cancel();
         if (_state.Status != Status.SignedIn)
-            SetState(new State { Status = Status.Idle }, token: null);
+            SetState(new State { Status = Status.Idle }, token: _accessToken);
     }
 
     public void SignOut()

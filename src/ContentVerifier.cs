@@ -314,8 +314,9 @@ public static class ContentVerifier
         {
             if (!File.Exists(path)) return null;
 
-            using var stream = File.OpenRead(path);
-            using var doc = JsonDocument.Parse(stream);
+            // Parsed as CarDetails does: these files carry trailing commas, comments and control characters.
+            using var doc = JsonDocument.Parse(System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(path), @"[\u0000-\u001F]", " "),
+                new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
             if (!doc.RootElement.TryGetProperty("version", out var verEl)) return null;
 
             // A JSON number is turned into invariant text so it compares the same as a string
@@ -406,11 +407,11 @@ public static class ContentVerifier
             // before letters.
             var cmp = xDigit && yDigit
                 ? CompareDigits(x[sx..ix], y[sy..iy])
-                : Math.Sign(string.CompareOrdinal(x[sx..ix].PadRight(x.Length, '\0'), y[sy..iy].PadRight(y.Length, '\0')));
+                : Math.Sign(string.CompareOrdinal(x[sx..ix], y[sy..iy]));
             if (cmp != 0) return cmp;
         }
-        // When one side runs out first, the longer segment is greater.
-        return x.Length - y.Length;
+        // When one side runs out first, the side with runs left is greater.
+        return (ix < x.Length ? 1 : 0) - (iy < y.Length ? 1 : 0);
     }
 
     private static int CompareDigits(string a, string b)

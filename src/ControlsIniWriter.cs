@@ -144,8 +144,8 @@ public static class ControlsIniWriter
     // sections at the end of the file. All other lines are kept as they are.
     internal static string MergeIniSections(string existing, Dictionary<string, Dictionary<string, string>> sections)
     {
-        // CRLF is folded to LF, and the result is joined with "\n", so a CRLF file comes back with
-        // LF line ends.
+        // CRLF is folded to LF for the merge, and the result is joined with the file's own line
+        // break, so a CRLF file comes back with CRLF line ends.
         var lines = string.IsNullOrEmpty(existing)
             ? new List<string>()
             : new List<string>(existing.Replace("\r\n", "\n").Split('\n'));
@@ -207,7 +207,7 @@ public static class ControlsIniWriter
                 output.Add(key + "=" + value);
             output.Add("");
         }
-        return string.Join("\n", output);
+        return string.Join(existing.Contains("\r\n") ? "\r\n" : "\n", output);
     }
 
     // Appends the keys of the section just left that the file did not contain.

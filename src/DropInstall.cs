@@ -289,7 +289,7 @@ public static class DropInstall
                     ExtractEntry(reader.Entry.Key ?? "", os => reader.WriteEntryTo(os));
                 }
             }
-            catch (Exception e) when (e is not OperationCanceledException)
+            catch (Exception e) when (e is not OperationCanceledException && written <= MaxExtractedBytes && !InstallFailure.IsLocalIoFailure(e))
             {
                 // The sequential reader failed: start over and open each entry
                 // through random access instead.

@@ -594,7 +594,7 @@ public static class EntryListBundle
                 }
 
                 // On the fallback pass files written by this pass are simply recreated with
-                // FileMode.Create, and the written count keeps accumulating across both passes.
+                // FileMode.Create, and the written count restarts at zero.
                 WriteEntry(reader.Entry.Key ?? "", os => reader.WriteEntryTo(os));
             }
         }
@@ -605,6 +605,7 @@ public static class EntryListBundle
             // central directory. Local disk faults skip this, since another pass would hit
             // the same disk.
             EntryListLog.Write($"bundle: sequential reader failed ({ex.Message}); retrying with random access");
+            written = 0;
             using var stream = File.OpenRead(zipPath);
             using var archive = ArchiveFactory.OpenArchive(stream, new ReaderOptions());
             totalBytes = archive.TotalUncompressedSize;

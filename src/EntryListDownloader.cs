@@ -62,8 +62,8 @@ public sealed class EntryListDownloader
         var partPath = destPath + ".part";
         const int maxProtocolAttempts = 3;
         // Outer loop: each pass resolves a fresh URL and is repeated only after a SHA-256
-        // mismatch. Inner loop: up to MaxAttempts tries against the same URL, resuming the .part
-        // file.
+        // mismatch. Inner loop: up to MaxAttempts tries, resuming the .part file; an expired link
+        // is re-resolved.
         for (var protocolAttempt = 1; protocolAttempt <= maxProtocolAttempts; protocolAttempt++)
         {
             var url = await resolveUrl(ct);
@@ -84,14 +84,14 @@ public sealed class EntryListDownloader
                     // Backoff is 2, 4, 8, 16 s after attempts 1 to 4; the fifth failure is not
                     // delayed.
                     await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt)), ct);
+                    if (ex is LinkExpiredException) url = await resolveUrl(ct);
                 }
                 catch (Exception ex) when (IsRetryable(ex) && !ct.IsCancellationRequested)
                 {
                     terminal = ex;
                 }
             }
-            // A link expiry on the final attempt is rethrown too; a fresh URL is resolved only
-            // after a hash mismatch.
+            // A link expiry on the final attempt is rethrown too.
             if (terminal is not null) throw terminal;
 
             var fileLength = File.Exists(partPath) ? new FileInfo(partPath).Length : 0L;
@@ -144,10 +144,10 @@ public sealed class EntryListDownloader
         // as retryable.
         if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.Gone)
             throw new LinkExpiredException();
-        // 416 means the partial no longer matches the server file; a retry resumes from the same
-        // partial.
+        // 416 means the partial no longer matches the server file; it is deleted so the retry
+        // starts clean.
         if (resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
-            throw new RestartException();
+        { TryDelete(partPath); throw new RestartException(); }
 
         var append = resp.StatusCode == HttpStatusCode.PartialContent;
         // A 200 to a Range request carries the whole file, so writing restarts at offset zero with

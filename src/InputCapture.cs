@@ -373,16 +373,13 @@ public static class InputCapture
                         device.Dispose();
                         continue;
                     }
-                    // The device is added before the first state read. If Poll or
-                    // GetCurrentJoystickState throws, the device stays in dinDevices and also gets
-                    // disposed by the catch, so the three lists fall out of step.
-                    dinDevices.Add(device);
                     device.Poll();
                     var js = device.GetCurrentJoystickState();
                     var prev = new bool[128];
                     // At most 128 buttons are tracked per device, matching the size of the prev
                     // array.
                     for (int i = 0; i < js.Buttons.Length && i < 128; i++) prev[i] = js.Buttons[i];
+                    dinDevices.Add(device);
                     dinButtonsPrev.Add(prev);
                     dinPovCentered.Add(IsPovCentered(ReadPov(js)));
                 }

@@ -126,6 +126,7 @@ internal static class WebResourceHandler
             ResourceMap.TryGetValue("WebRoot/index.html", out var rootName))
         {
             stream = Asm.GetManifestResourceStream(rootName);
+            path = "/index.html";
         }
 
         if (stream is null)
@@ -135,8 +136,6 @@ internal static class WebResourceHandler
             return;
         }
 
-        // The MIME type comes from the request path, not from the resource served, so an
-        // extensionless route served through the fallback would get "application/octet-stream".
         var mime = MimeFor(path);
         var headers = $"Content-Type: {mime}";
 

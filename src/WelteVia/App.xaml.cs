@@ -64,7 +64,8 @@ namespace WelteVia
 
             DeepLinkIpc.StartServer(url =>
             {
-                Dispatcher.BeginInvoke(() => (MainWindow as MainWindow)?.DeliverDeepLink(url, "link"));
+                // While the splash is up MainWindow is the splash: the link is kept for the window made below.
+                Dispatcher.BeginInvoke(() => { if (MainWindow is MainWindow window) window.DeliverDeepLink(url, "link"); else deepLink = url; });
             });
 
             NotificationService.EnsureRegistered();
@@ -108,8 +109,8 @@ namespace WelteVia
             MainWindow = main;
             if (deepLink != null)
             {
-                // A link from the command line is handed to the window before it shows, not
-                // through the pipe.
+                // A link from the command line, or one piped in while the splash was up, is handed
+                // to the window before it shows.
                 main.SetPendingDeepLink(deepLink);
             }
 

@@ -682,7 +682,7 @@ public sealed partial class HostBridge
 
                 resolution  = VideoKey("WIDTH") is { } w && VideoKey("HEIGHT") is { } h ? $"{w}x{h}" : null,
                 aasamples   = VideoKey("AASAMPLES"),
-                fullscreen  = VideoKey("") == "1",
+                fullscreen  = VideoKey("FULLSCREEN") == "1",
 
                 vrMode      = mode,
                 vrOverride  = mode == "OCULUS" || mode == "OPENVR",
@@ -1293,8 +1293,8 @@ public sealed partial class HostBridge
         if (method != "POST" || !Uri.TryCreate(uri, UriKind.Absolute, out var u)) return;
         var kind = u.AbsolutePath.TrimEnd('/') switch
         {
-            "/api/proxy/backend/functions/subscribe"  => "subscription",
-            "/api/proxy/backend/gift-subscription"    => "gift",
+            "/api/proxy/pricing/functions/subscribe"  => "subscription",
+            "/api/proxy/pricing/gift-subscription"    => "gift",
             "/api/proxy/backend/credits/checkout"     => "credits",
             _ => null,
         };
