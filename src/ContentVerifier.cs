@@ -159,12 +159,14 @@ public static class ContentVerifier
     /// Missing file = Found:false; existing but no version inside = Found:true, Version:null.
     /// trackId may be "mugello" or "vallelunga/vallelunga_2021" — the base folder is split on the first '/'.
     /// </summary>
-    public static LocalContentMap ReadLocal(IEnumerable<string> carIds, string? trackId)
+    public static LocalContentMap ReadLocal(IEnumerable<string> carIds, string? trackId) =>
+        ReadLocal(carIds, trackId, AcPaths.FindAcInstallPath());
+
+    internal static LocalContentMap ReadLocal(IEnumerable<string> carIds, string? trackId, string? acPath)
     {
         var map = new LocalContentMap();
         // With no AC install, every requested car and the track are reported as not found rather
         // than skipped, so callers can look up any id they asked for.
-        var acPath = AcPaths.FindAcInstallPath();
         if (string.IsNullOrEmpty(acPath))
         {
             // A duplicate car id simply overwrites its own entry.
