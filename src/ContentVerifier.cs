@@ -286,7 +286,7 @@ public static class ContentVerifier
     }
 
     /// <summary>"vallelunga/vallelunga_2021" → "vallelunga"; "mugello" → "mugello".</summary>
-    private static string SplitTrackBase(string trackId)
+    internal static string SplitTrackBase(string trackId)
     {
         var slash = trackId.IndexOf('/');
         return slash < 0 ? trackId : trackId[..slash];
