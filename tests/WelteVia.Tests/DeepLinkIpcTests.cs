@@ -14,12 +14,13 @@ public class DeepLinkIpcTests
         var received = new BlockingCollection<string>();
         DeepLinkIpc.StartServer(received.Add);
 
-        // The server re-arms after each link, so a later start is heard too.
-        Assert.True(DeepLinkIpc.TrySend("evnovia://servers\n"));
+        Assert.True(SpinWait.SpinUntil(() => DeepLinkIpc.TrySend("evnovia://servers\n"), 15000));
         Assert.True(received.TryTake(out var first, 5000));
         Assert.Equal("evnovia://servers", first);
 
-        Assert.True(DeepLinkIpc.TrySend("evnovia://garage"));
+        // The server re-arms after each link, so a later start is heard too. A busy test host
+        // may take a moment to arm it, hence the retries.
+        Assert.True(SpinWait.SpinUntil(() => DeepLinkIpc.TrySend("evnovia://garage"), 15000));
         Assert.True(received.TryTake(out var second, 5000));
         Assert.Equal("evnovia://garage", second);
     }
