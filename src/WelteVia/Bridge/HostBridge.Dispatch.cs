@@ -248,21 +248,9 @@ public sealed partial class HostBridge
                 return await Task.Run(() => CspVersions.ListForUi(ac));
             }
             case "csp.install":
-            {
-                var version = Str(p, "version");
-                var ac = AcPath();
-                var cts = StartCspOperation();
-                try { return await Task.Run(() => CspVersions.DownloadAndInstall(version, ac, version, EmitCspProgress, cts.Token)); }
-                finally { EndCspOperation(cts); }
-            }
+                return await CspOperationAsync(Str(p, "version"), CspVersions.DownloadAndInstall);
             case "csp.switch":
-            {
-                var id = Str(p, "id");
-                var ac = AcPath();
-                var cts = StartCspOperation();
-                try { return await Task.Run(() => CspVersions.SwitchTo(id, ac, id, EmitCspProgress, cts.Token)); }
-                finally { EndCspOperation(cts); }
-            }
+                return await CspOperationAsync(Str(p, "id"), CspVersions.SwitchTo);
             case "csp.remove":
             {
                 var id = Str(p, "id");
@@ -426,6 +414,16 @@ public sealed partial class HostBridge
             default:
                 throw new InvalidOperationException("Unknown method: " + req.Method);
         }
+    }
+
+    // One CSP change at a time; the key names both the version and its progress events.
+    private async Task<CspVersions.InstallOutcome> CspOperationAsync(string key,
+        Func<string, string, string, Action<InstallActions.InstallProgress>?, CancellationToken, CspVersions.InstallOutcome> operation)
+    {
+        var ac = AcPath();
+        var cts = StartCspOperation();
+        try { return await Task.Run(() => operation(key, ac, key, EmitCspProgress, cts.Token)); }
+        finally { EndCspOperation(cts); }
     }
 
     // LaunchGame's text when the game folder cannot be found.
