@@ -30,6 +30,15 @@ public static class CarDetails
         public Dictionary<string, string> Specs { get; init; } = [];
     }
 
+    /// <summary>Parses a ui_car.json / ui_track.json the lenient way these files need.</summary>
+    internal static JsonDocument ParseUiJson(string path)
+    {
+        // Every control character, including newlines and tabs, becomes a space; outside
+        // strings that is harmless whitespace.
+        string json = Regex.Replace(File.ReadAllText(path), @"[\u0000-\u001F]", " ");
+        return JsonDocument.Parse(json, ParseOptions);
+    }
+
     public static Result Read(string carId)
     {
         var install = AcPaths.FindAcInstallPath();
@@ -45,10 +54,7 @@ public static class CarDetails
 
         try
         {
-            // Every control character, including newlines and tabs, becomes a space; outside
-            // strings that is harmless whitespace.
-            string json = Regex.Replace(File.ReadAllText(ui), @"[\u0000-\u001F]", " ");
-            using var doc = JsonDocument.Parse(json, ParseOptions);
+            using var doc = ParseUiJson(ui);
             var root = doc.RootElement;
             return new Result
             {

@@ -316,9 +316,8 @@ public static class ContentVerifier
         {
             if (!File.Exists(path)) return null;
 
-            // Parsed as CarDetails does: these files carry trailing commas, comments and control characters.
-            using var doc = JsonDocument.Parse(System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(path), @"[\u0000-\u001F]", " "),
-                new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+            // These files carry trailing commas, comments and control characters.
+            using var doc = CarDetails.ParseUiJson(path);
             if (!doc.RootElement.TryGetProperty("version", out var verEl)) return null;
 
             // A JSON number is turned into invariant text so it compares the same as a string
