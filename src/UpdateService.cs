@@ -158,10 +158,9 @@ public static class UpdateService
 
     private static string HealthFile(string token) => Path.Combine(UpdatesDir, "healthy-" + token);
 
+    // The project's one version rule: numeric segments, a leading 'v' ignored.
     private static bool IsNewer(string? candidate, string current) =>
-        Version.TryParse(candidate?.TrimStart('v', 'V'), out var c)
-        && Version.TryParse(current.TrimStart('v', 'V'), out var cur)
-        && c > cur;
+        ContentVerifier.IsServerVersionNewer(candidate, current);
 
     // Waits for the launcher to exit, swaps the staged build in and starts it with the health
     // token. No answer within two minutes: the new build is stopped and the old one restored.
