@@ -88,12 +88,14 @@ public static class AppTelemetry
     private static int _heartbeatStarted;
     private static int _closeSent;
 
-    public static void Emit(string eventType, int version, object? data = null)
+    /// <summary>False when the event was dropped rather than queued.</summary>
+    public static bool Emit(string eventType, int version, object? data = null)
     {
         // This returns null when telemetry is disabled or no token is available, and then the
         // event is dropped without being queued.
-        if (BuildEvent(eventType, version, data) is not { } e) return;
+        if (BuildEvent(eventType, version, data) is not { } e) return false;
         _ = Task.Run(() => SendAsync(e.Json, e.Id, eventType, e.Token));
+        return true;
     }
 
     private static (string Json, string Id, string Token)? BuildEvent(string eventType, int version, object? data)

@@ -109,6 +109,8 @@ public static class InstallActions
         finally
         {
             try { if (File.Exists(zipPath)) File.Delete(zipPath); } catch { }
+            // A cancelled or failed download leaves the downloader's partial; no later install resumes it.
+            try { if (File.Exists(zipPath + ".part")) File.Delete(zipPath + ".part"); } catch { }
             try { if (Directory.Exists(stage)) Directory.Delete(stage, true); } catch { }
         }
     }

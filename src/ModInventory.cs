@@ -28,9 +28,10 @@ public static class ModInventory
             lock (Gate)
             {
                 if (fingerprint == _lastSent) return;
-                _lastSent = fingerprint;
+                // Emit drops the event while no one is signed in; only a queued inventory counts as sent.
+                if (AppTelemetry.Emit("mod_inventory", 1, new { fingerprint, count = items.Count, items }))
+                    _lastSent = fingerprint;
             }
-            AppTelemetry.Emit("mod_inventory", 1, new { fingerprint, count = items.Count, items });
         }
         catch (Exception ex) { Trace.WriteLine("[mods] inventory failed: " + ex.Message); }
     }

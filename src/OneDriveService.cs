@@ -59,10 +59,13 @@ public static class OneDriveService
         }
     }
 
-    /// <summary>The user-facing reason when a config write failed because OneDrive holds the folder.</summary>
+    /// <summary>
+    /// The user-facing reason when a config write failed because OneDrive still holds a cfg file
+    /// in the cloud; null otherwise, so the caller's own text stands.
+    /// </summary>
     public static string? ExplainError(Exception ex)
     {
-        if (!InOneDrive(AcPaths.GetDocumentsAcFolder())) return null;
+        if (GetStatus().CloudOnlyFiles == 0) return null;
         for (var e = ex; e != null; e = e.InnerException)
             if (e is IOException or UnauthorizedAccessException)
                 return Blocked;

@@ -30,12 +30,13 @@ public static partial class TelemetrySanitizer
         public override void WriteAsPropertyName(Utf8JsonWriter writer, string value, JsonSerializerOptions options) => writer.WritePropertyName(RedactPaths(value));
     }
 
-    // Same name rule as CrashReportScrubber's Users pattern; a drive letter keeps URLs like /api/users/ out.
-    [GeneratedRegex(@"(?<prefix>\b[A-Za-z]:[\\/]+Users[\\/]+)(?<name>[^\\/""\x00-\x1F<>|:*?]{1,64})", RegexOptions.IgnoreCase)]
+    // A name may hold spaces when a separator follows it; a last segment ends at a space or quote,
+    // so the text after it stays. A drive letter keeps URLs like /api/users/ out.
+    [GeneratedRegex(@"(?<prefix>\b[A-Za-z]:[\\/]+Users[\\/]+)(?<name>[^\\/""\x00-\x1F<>|:*?]{1,64}(?=[\\/])|[^\\/""'\s\x00-\x1F<>|:*?]{1,64})", RegexOptions.IgnoreCase)]
     private static partial Regex WindowsProfile();
 
     // Not after a word character or dot, so the /home/ inside a URL is not a path. Z:\home\ is Wine's.
-    [GeneratedRegex(@"(?<prefix>(?<![\w.~-])[\\/]home[\\/]+)(?<name>[^\\/""\x00-\x1F<>|:*?]{1,64})")]
+    [GeneratedRegex(@"(?<prefix>(?<![\w.~-])[\\/]home[\\/]+)(?<name>[^\\/""\x00-\x1F<>|:*?]{1,64}(?=[\\/])|[^\\/""'\s\x00-\x1F<>|:*?]{1,64})")]
     private static partial Regex HomeDir();
 
     // \\?\ and \\.\ are local device prefixes, not servers.

@@ -35,18 +35,18 @@ public abstract class IDirectInputDevice8 : IDisposable
 
 public class DeviceInstance
 {
-    public Guid InstanceGuid { get; set; }
-    public Guid ProductGuid { get; set; }
-    public string InstanceName { get; set; } = "";
-    public string ProductName { get; set; } = "";
-    public DeviceType Type { get; set; }
+    public Guid InstanceGuid { get; }
+    public Guid ProductGuid { get; }
+    public string InstanceName { get; } = "";
+    public string ProductName { get; } = "";
+    public DeviceType Type { get; }
 }
 
 public class DeviceObjectInstance
 {
-    public Guid ObjectType { get; set; }
-    public string Name { get; set; } = "";
-    public DeviceObjectId ObjectId { get; set; }
+    public Guid ObjectType { get; }
+    public string Name { get; } = "";
+    public DeviceObjectId ObjectId { get; }
 }
 
 public class DeviceProperties
@@ -61,12 +61,12 @@ public class ObjectProperties
 
 public class JoystickState
 {
-    public int X { get; set; }
-    public int Y { get; set; }
-    public int Z { get; set; }
-    public int RotationX { get; set; }
-    public int RotationY { get; set; }
-    public int RotationZ { get; set; }
+    public int X { get; }
+    public int Y { get; }
+    public int Z { get; }
+    public int RotationX { get; }
+    public int RotationY { get; }
+    public int RotationZ { get; }
     public int[] Sliders { get; } = new int[2];
     public int[] PointOfViewControllers { get; } = new int[4];
     public bool[] Buttons { get; } = new bool[128];
@@ -78,7 +78,6 @@ public readonly record struct InputRange(int Minimum, int Maximum);
 
 public readonly record struct Result(int Code)
 {
-    public bool Success => Code >= 0;
     public bool Failure => Code < 0;
 
     public void CheckError()
@@ -98,19 +97,19 @@ public static class ObjectGuid
     public static readonly Guid Slider = new("a36d02e4-c9f3-11cf-bfc7-444553540000");
 }
 
-public enum DeviceClass { All = 0, Device = 1, Pointer = 2, Keyboard = 3, GameControl = 4 }
+public enum DeviceClass { All = 0, GameControl = 4 }
 
 [Flags]
-public enum DeviceEnumerationFlags { AllDevices = 0, AttachedOnly = 1 }
+public enum DeviceEnumerationFlags { AttachedOnly = 1 }
 
-public enum DeviceType { Device = 17, Mouse = 18, Keyboard = 19, Joystick = 20, Gamepad = 21, Driving = 22, Flight = 23, FirstPerson = 24 }
-
-[Flags]
-public enum CooperativeLevel { Exclusive = 1, NonExclusive = 2, Foreground = 4, Background = 8 }
-
-public enum DeviceAxisMode { Absolute = 0, Relative = 1 }
+public enum DeviceType { Gamepad = 21 }
 
 [Flags]
-public enum DeviceObjectTypeFlags { All = 0, Axis = 3, Button = 12, PointOfViewController = 16 }
+public enum CooperativeLevel { NonExclusive = 2, Background = 8 }
+
+public enum DeviceAxisMode { Absolute = 0 }
+
+[Flags]
+public enum DeviceObjectTypeFlags { Axis = 3 }
 
 public enum DeviceObjectId { }

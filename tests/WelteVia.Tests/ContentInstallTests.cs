@@ -57,6 +57,31 @@ public class ContentInstallTests
         finally { Directory.Delete(root, true); }
     }
 
+    [Fact]
+    public async Task ACancelledDownloadLeavesNoPartialInTheTempFolder()
+    {
+        var ac = Directory.CreateTempSubdirectory("wv-ci-").FullName;
+        var pattern = ProductIdentity.TemporaryFilePrefix + "-content-*";
+        var before = Directory.GetFiles(Path.GetTempPath(), pattern);
+        using var server = new LocalServer(async ctx =>
+        {
+            ctx.Response.ContentLength64 = 1 << 20;
+            await ctx.Response.OutputStream.WriteAsync(new byte[1024]);
+            await ctx.Response.OutputStream.FlushAsync();
+            await Task.Delay(2000);
+        });
+        try
+        {
+            using var cts = new CancellationTokenSource(500);
+            var result = await InstallActions.InstallContentAsync(InstallActions.ContentKind.Car, "rally_one",
+                server.BaseUrl + "/rally_one.zip", "1.4", ac, null, cts.Token);
+
+            Assert.False(result.Success);
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), pattern).Except(before));
+        }
+        finally { Directory.Delete(ac, true); }
+    }
+
     /// <summary>An AssettoServer-style host: /INFO names the details port, /api/details lists the car.</summary>
     private static LocalServer Serve(byte[] zip)
     {

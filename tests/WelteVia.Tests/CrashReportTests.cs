@@ -78,4 +78,11 @@ public sealed class CrashReportTests
     [InlineData("session ended", null)]
     public void DetectExitReasonPrefersRejectionsThenTheMarkerTable(string log, string? reason) =>
         Assert.Equal(reason, CrashLogAnalyzer.DetectExitReason(log));
+
+    [Theory]
+    [InlineData(@"Access to the path 'C:\Users\Alice' is denied.", @"Access to the path 'C:\Users\<user>' is denied.")]
+    [InlineData("Could not open /home/bob because it is missing", "Could not open /home/<user> because it is missing")]
+    [InlineData(@"C:\Users\John Smith\Documents\race.ini", @"C:\Users\<user>\Documents\race.ini")]
+    public void TelemetryRedactsOnlyTheUsersFolderName(string text, string redacted) =>
+        Assert.Equal(redacted, TelemetrySanitizer.RedactPaths(text));
 }

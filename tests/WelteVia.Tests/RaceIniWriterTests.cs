@@ -26,4 +26,24 @@ public class RaceIniWriterTests
         Assert.DoesNotContain("launch-1", cleared);
         Assert.Contains("SERVER_PORT=9600", cleared);
     }
+
+    [Fact]
+    public void AFailedWriteUnderOneDriveWithNoCloudOnlyFile_KeepsItsOwnText()
+    {
+        var raceIni = AcPaths.GetRaceIniPath();
+        if (File.Exists(raceIni)) File.Delete(raceIni);
+        Directory.CreateDirectory(raceIni);
+        Environment.SetEnvironmentVariable("OneDrive", HomeCollection.Documents);
+        try
+        {
+            var request = new JoinRequest("127.0.0.1", 9600, 8081, "ks_a", "red", "monza", "", "76561198000000000", "Ann");
+            Assert.Null(OneDriveService.PrepareForLaunch());
+            Assert.Null(OneDriveService.ExplainError(Assert.ThrowsAny<IOException>(() => RaceIniWriter.Write(request))));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OneDrive", null);
+            Directory.Delete(raceIni);
+        }
+    }
 }

@@ -36,13 +36,15 @@ public class ServerClientTests
     public async Task FallsBackToTheLegacyJsonEndpoint_AndAFailingInfoIsNull()
     {
         using var server = new LocalServer(ctx => ctx.Request.RawUrl!.StartsWith("/JSON%7C7656")
-            ? LocalServer.Write(ctx, """{"Cars":[{"Model":"ks_a","DriverName":"Ann","IsRequestedGUID":true}]}""")
+            ? LocalServer.Write(ctx, """{"Cars":[{"Model":"ks_a","DriverName":"Ann","IsRequestedGUID":true}],"session":2,"pass":true}""")
             : LocalServer.Write(ctx, "nope", 404, "text/plain"));
         var client = new ServerClient();
 
         var details = await client.GetDetailsAsync("127.0.0.1", server.Port, "76561198000000000");
         Assert.Equal("Ann", Assert.Single(details!.Cars).DriverName);
         Assert.True(details.Cars[0].IsRequestedGuid);
+        Assert.Equal(2, details.CurrentSessionIndex);
+        Assert.True(details.Password);
 
         Assert.Null(await client.GetInfoAsync("127.0.0.1", server.Port));
     }

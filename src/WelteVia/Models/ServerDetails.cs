@@ -1,10 +1,12 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace WelteVia.Models;
 
 /// <summary>
 /// A server's details payload (/api/details or the legacy JSON endpoint). ServerClient binds it
-/// case-insensitively, so the property names are the wire keys.
+/// case-insensitively, so the property names are the wire keys, but for the two that name theirs
+/// as ServerInfo does.
 /// </summary>
 public sealed class ServerDetails
 {
@@ -13,10 +15,10 @@ public sealed class ServerDetails
     public string? Name { get; set; }
     public string? Track { get; set; }
     public int MaxClients { get; set; }
-    public int CurrentSessionIndex { get; set; }
+    [JsonPropertyName("session")] public int CurrentSessionIndex { get; set; }
     public List<int>? SessionTypes { get; set; }
     public List<int>? Durations { get; set; }
-    public bool Password { get; set; }
+    [JsonPropertyName("pass")] public bool Password { get; set; }
     public bool Timed { get; set; }
     public bool Pit { get; set; }
     public int Inverted { get; set; }
