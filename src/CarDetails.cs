@@ -33,9 +33,11 @@ public static class CarDetails
     /// <summary>Parses a ui_car.json / ui_track.json the lenient way these files need.</summary>
     internal static JsonDocument ParseUiJson(string path)
     {
-        // Every control character, including newlines and tabs, becomes a space; outside
-        // strings that is harmless whitespace.
-        string json = Regex.Replace(File.ReadAllText(path), @"[\u0000-\u001F]", " ");
+        // Raw control characters (line breaks in descriptions) are blanked inside string
+        // literals only, so a // comment still ends at its line; comments are matched too, so a
+        // quote inside one opens no string.
+        string json = Regex.Replace(File.ReadAllText(path), @"""(?:[^""\\]|\\[\s\S])*""|//[^\n]*|/\*[\s\S]*?\*/",
+            m => m.Value[0] == '"' ? Regex.Replace(m.Value, @"[\u0000-\u001F]", " ") : m.Value);
         return JsonDocument.Parse(json, ParseOptions);
     }
 

@@ -324,14 +324,17 @@ public static class CspVersions
                     ArchiveFile = archiveRel, Files = files };
                 // Inserting at the front keeps the newest build first in the list the UI shows.
                 index.Versions.Insert(0, newRecord);
+                // Saved before the apply, so a build that fails to apply is still listed with its
+                // archive.
+                SaveIndex(index);
                 // The previous build is looked up after the same-version records were removed. So
                 // when the active build is being replaced by an identical one, prev is null and
                 // nothing is deleted before extraction.
                 var prev = index.ActiveId is { } p ? index.Versions.FirstOrDefault(v => v.Id == p) : null;
                 ApplyVersion(newRecord, archivePath, rootPrefix, prev, acPath, progressKey, totalBytes, onProgress, ct);
-                // ActiveId and the index are saved only after ApplyVersion returns. A failed or
-                // cancelled apply leaves the previous ActiveId in place, even though the files on
-                // disk may be partly changed.
+                // ActiveId moves only after ApplyVersion returns. A failed or cancelled apply
+                // leaves the previous ActiveId in place, even though the files on disk may be
+                // partly changed.
                 index.ActiveId = id;
                 SaveIndex(index);
                 return new InstallOutcome(true, null, version);

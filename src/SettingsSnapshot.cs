@@ -47,6 +47,7 @@ public static class SettingsSnapshot
         @"extension/graphics_adjustments.ini",
         @"extension/grass_fx.ini",
         @"extension/lighting_fx.ini",
+        @"extension/rain_fx.ini",
         @"extension/reflections_fx.ini",
         @"extension/smart_mirror.ini",
         @"extension/weather_fx.ini",
