@@ -5,8 +5,8 @@ namespace WelteVia.Models;
 
 /// <summary>
 /// A server's details payload (/api/details or the legacy JSON endpoint). ServerClient binds it
-/// case-insensitively, so the property names are the wire keys, but for the two that name theirs
-/// as ServerInfo does.
+/// case-insensitively, so the property names are the wire keys; the two whose names differ carry
+/// the key, as ServerInfo's do.
 /// </summary>
 public sealed class ServerDetails
 {
