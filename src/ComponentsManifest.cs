@@ -32,12 +32,12 @@ public static class ComponentsManifest
             using var resp = await Http.GetAsync(ManifestUrl);
             resp.EnsureSuccessStatusCode();
             await using var stream = await resp.Content.ReadAsStreamAsync();
-            _cache = await JsonSerializer.DeserializeAsync<Dictionary<string, Component>>(stream, JsonOpts);
+            var loaded = await JsonSerializer.DeserializeAsync<Dictionary<string, Component>>(stream, JsonOpts);
             // Dev entries replace manifest entries with the same key; they are applied only when
-            // the download succeeded.
-            if (_cache != null && EntryListDevConfig.Current?.Components is { } dev)
-                foreach (var (k, v) in dev) _cache[k] = v;
-            return _cache;
+            // the download succeeded, and before the cache is published to unlocked readers.
+            if (loaded != null && EntryListDevConfig.Current?.Components is { } dev)
+                foreach (var (k, v) in dev) loaded[k] = v;
+            return _cache = loaded;
         }
         catch (Exception ex)
         {

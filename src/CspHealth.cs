@@ -35,7 +35,7 @@ public static class CspHealth
     {
         var acRoot = AcPaths.FindAcInstallPath();
         // Without an AC folder nothing can be checked, so the state is Unknown, and LaunchBlocker
-        // only stops a launch for Missing or LoaderMissing.
+        // only stops a launch for Missing or a loader that is gone.
         return string.IsNullOrEmpty(acRoot) ? new Status(Unknown, null, null, SmartAppControlState()) : Check(acRoot);
     }
 
@@ -46,10 +46,10 @@ public static class CspHealth
         var smartAppControl = SmartAppControlState();
 
         // Loader absent with no readable version means CSP was never set up; loader absent but a
-        // version present means the content stayed and only dwrite.dll went. Blocked is decided
-        // only while the loader is still there and SAC reads "on".
+        // version present means the content stayed and only dwrite.dll went, which is Blocked
+        // when SAC reads "on" and Code Integrity logged the block (SAC deleted it).
         var state = !loader
-            ? version is null ? Missing : LoaderMissing
+            ? version is null ? Missing : smartAppControl == "on" && WasLoaderBlocked() ? Blocked : LoaderMissing
             : smartAppControl == "on" && WasLoaderBlocked() ? Blocked
             : Ok;
 
@@ -64,7 +64,8 @@ public static class CspHealth
     public static string? LaunchBlocker(string acRoot) => Check(acRoot).State switch
     {
         Missing => "Custom Shaders Patch (CSP) isn't installed, and EvnoVia servers refuse the game without it. Install CSP from the server page, then press Play again.",
-        LoaderMissing => "CSP's loader (dwrite.dll) is missing from the Assetto Corsa folder, so the game would start without CSP and the server would refuse it. " +
+        // A Blocked loader that SAC deleted stops the launch as a missing one does.
+        LoaderMissing or Blocked when !IsLoaderPresent(acRoot) => "CSP's loader (dwrite.dll) is missing from the Assetto Corsa folder, so the game would start without CSP and the server would refuse it. " +
             "Reinstall CSP from the server page; if the file disappears again, your antivirus is removing it.",
         _ => null,
     };

@@ -87,11 +87,10 @@ public static class CspVersions
         try
         {
             Directory.CreateDirectory(Dir);
-            // Save failures are only traced. Callers still report success even if the index could
-            // not be written.
+            // A save failure is traced and rethrown, so the caller reports it instead of success.
             File.WriteAllText(IndexPath, JsonSerializer.Serialize(index, JsonOpts));
         }
-        catch (Exception ex) { Trace.WriteLine("[csp] index save failed: " + ex.Message); }
+        catch (Exception ex) { Trace.WriteLine("[csp] index save failed: " + ex.Message); throw; }
     }
 
     /// <summary>What's installed on disk — reports whether the chosen build is ACTUALLY what's there (manifest matches), not just what the index claims.</summary>
@@ -221,7 +220,8 @@ public static class CspVersions
             DownloadTo(DownloadBase + Uri.EscapeDataString(version), tempZip, progressKey, onProgress, ct);
             return InstallDropped(tempZip, acPath, progressKey, onProgress, ct);
         }
-        catch (OperationCanceledException) { return new InstallOutcome(false, "Cancelled."); }
+        // HttpClient's timeout is a cancellation too; it falls through as a stalled download.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return new InstallOutcome(false, "Cancelled."); }
         catch (Exception ex)
         {
             Trace.WriteLine("[csp] download failed: " + ex.Message);
@@ -319,7 +319,7 @@ public static class CspVersions
                 // kept in the library. ActiveId is only updated after a successful apply.
                 File.Copy(archivePath, Path.Combine(Dir, archiveRel), true);
                 var newRecord = new VersionRecord { Id = id, Version = version, Build = build,
-                    AddedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                    AddedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                     FileCount = files.Count, SizeBytes = new FileInfo(archivePath).Length,
                     ArchiveFile = archiveRel, Files = files };
                 // Inserting at the front keeps the newest build first in the list the UI shows.
@@ -461,6 +461,8 @@ public static class CspVersions
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Trace.WriteLine("[csp] sequential reader failed (" + ex.Message + "); retrying random access");
+            // The retry rewrites every entry, so progress counts from zero again.
+            written = 0;
             using var fs = File.OpenRead(archivePath);
             using var archive = ArchiveFactory.OpenArchive(fs, new SharpCompress.Readers.ReaderOptions());
             foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))

@@ -112,13 +112,14 @@ public static class DropInstall
         if (path == null || !File.Exists(path))
             return new DropResult(false, "The dropped file is missing.", Array.Empty<DropItem>(), 0);
 
-        var acPath = AcPaths.FindAcInstallPath();
-        if (string.IsNullOrEmpty(acPath))
-            return new DropResult(false, "Assetto Corsa install path not found.", Array.Empty<DropItem>(), 0);
-
         var baseName = Path.GetFileNameWithoutExtension(archiveName);
         try
         {
+            // Inside the try, so a missing game path also ends the drop and deletes its archive.
+            var acPath = AcPaths.FindAcInstallPath();
+            if (string.IsNullOrEmpty(acPath))
+                return new DropResult(false, "Assetto Corsa install path not found.", Array.Empty<DropItem>(), 0);
+
             // The work runs on a dedicated lowest-priority thread. Cancellation and other
             // exceptions come back through the task and are turned into a DropResult below, so
             // callers never see a throw.
@@ -221,20 +222,19 @@ public static class DropInstall
                 var dir = Path.GetDirectoryName(target)!;
                 // The set avoids a CreateDirectory call for every file in the same folder.
                 if (madeDirs.Add(dir)) Directory.CreateDirectory(dir);
-                long entryBytes;
                 using (var output = new FileStream(target, FileMode.Create, FileAccess.Write,
                     FileShare.None, ExtractBufferBytes, FileOptions.SequentialScan))
                 {
-                    copyTo(output);
-                    // Position after the copy is the number of bytes actually written. It still
-                    // works when the header size is missing or wrong.
-                    entryBytes = output.Position;
+                    // Bomb guard counts the bytes actually written, before each write, so it works
+                    // when the header size is missing or wrong and stops a single huge entry.
+                    copyTo(new GuardedWriteStream(output, count =>
+                    {
+                        written += count;
+                        if (written > MaxExtractedBytes)
+                            throw new InvalidOperationException("Archive exceeds the extraction size limit - aborting (possible zip bomb).");
+                    }));
                 }
                 fileCount++;
-                written += entryBytes;
-                // Bomb guard counts the bytes actually written; entry sizes may be unknown.
-                if (written > MaxExtractedBytes)
-                    throw new InvalidOperationException("Archive exceeds the extraction size limit - aborting (possible zip bomb).");
                 var now = DateTime.UtcNow;
                 // Progress is throttled to one report per 250 ms. Flush sends the final state.
                 if ((now - lastUpdate).TotalMilliseconds >= 250)
@@ -315,7 +315,7 @@ public static class DropInstall
             }
 
             // ISO-8601 UTC with milliseconds, for example 2024-01-02T03:04:05.678Z style.
-            var dateAdded = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var dateAdded = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
             // Graphics packs are merged file by file into the live tree. Car, track and app
             // content is committed as whole folders.
@@ -346,47 +346,56 @@ public static class DropInstall
             var backups = new List<ModRegistry.Backup>();
             // Only these three staged subtrees are committed. Anything else left in the stage is
             // deleted with it.
-            foreach (var (dir, type) in SubDirs)
+            try
             {
-                var stagedDir = Path.Combine(stageRoot, dir);
-                if (!Directory.Exists(stagedDir)) continue;
-                var destDir = Path.Combine(acPath, dir);
-                Directory.CreateDirectory(destDir);
-                foreach (var folder in Directory.GetDirectories(stagedDir))
+                foreach (var (dir, type) in SubDirs)
                 {
-                    var name = Path.GetFileName(folder);
-                    var dest = Path.Combine(destDir, name);
-                    var relPath = dir.Replace('\\', '/') + "/" + name;
-                    if (Directory.Exists(dest))
+                    var stagedDir = Path.Combine(stageRoot, dir);
+                    if (!Directory.Exists(stagedDir)) continue;
+                    var destDir = Path.Combine(acPath, dir);
+                    Directory.CreateDirectory(destDir);
+                    foreach (var folder in Directory.GetDirectories(stagedDir))
                     {
-                        var backup = Path.Combine(ModRegistry.BackupRoot, dropId, dir, name);
-                        Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
-                        // An existing folder is moved into BackupRoot/<dropId>/<dir>/<name> before
-                        // the new one takes its place. The recorded Backup lets an uninstall put
-                        // it back.
-                        Directory.Move(dest, backup);
-                        backups.Add(new ModRegistry.Backup(relPath, backup));
+                        var name = Path.GetFileName(folder);
+                        var dest = Path.Combine(destDir, name);
+                        var relPath = dir.Replace('\\', '/') + "/" + name;
+                        if (Directory.Exists(dest))
+                        {
+                            var backup = Path.Combine(ModRegistry.BackupRoot, dropId, dir, name);
+                            Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
+                            // An existing folder is moved into BackupRoot/<dropId>/<dir>/<name> before
+                            // the new one takes its place. The recorded Backup lets an uninstall put
+                            // it back.
+                            Directory.Move(dest, backup);
+                            backups.Add(new ModRegistry.Backup(relPath, backup));
+                        }
+                        Directory.Move(folder, dest);
+                        items.Add(new DropItem(type, name));
+                        added.Add(relPath);
                     }
-                    Directory.Move(folder, dest);
-                    items.Add(new DropItem(type, name));
-                    added.Add(relPath);
                 }
+            }
+            finally
+            {
+                // Recorded even when a move fails midway, so Remove can take out what was moved in
+                // and put back the originals moved aside.
+                if (items.Count > 0 || backups.Count > 0)
+                    ModRegistry.Add(new ModRegistry.ModRecord
+                    {
+                        Id = dropId,
+                        Name = baseName,
+                        Kind = KindOf(items),
+                        InstalledAt = dateAdded,
+                        Paths = added,
+                        Backups = backups,
+                        FileCount = fileCount,
+                    });
             }
             Flush();
 
             if (items.Count == 0)
                 return new DropResult(false, "No cars, tracks or apps were found in that archive.", Array.Empty<DropItem>(), 0);
 
-            ModRegistry.Add(new ModRegistry.ModRecord
-            {
-                Id = dropId,
-                Name = baseName,
-                Kind = KindOf(items),
-                InstalledAt = dateAdded,
-                Paths = added,
-                Backups = backups,
-                FileCount = fileCount,
-            });
             return new DropResult(true, null, items.ToArray(), skipped);
         }
         finally

@@ -556,20 +556,20 @@ public static class EntryListBundle
                 Directory.CreateDirectory(dir); // only first file in each dir issues the syscall
             }
 
-            long bytes;
             using (var os = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None,
                        BufferBytes, FileOptions.SequentialScan))
             {
-                copyTo(os);
-                bytes = os.Position;
-            }
-
-            // The cap counts bytes actually written, not sizes claimed by the archive, so
-            // understated headers cannot get past it.
-            written += bytes;
-            if (written > MaxExtractedBytes)
-            {
-                throw new EntryListInstallException("Client bundle exceeds the extraction size limit (possible zip bomb).", "verify");
+                // The cap counts bytes actually written, not sizes claimed by the archive, so
+                // understated headers cannot get past it; it is checked before every write, so a
+                // single huge entry is stopped too.
+                copyTo(new GuardedWriteStream(os, count =>
+                {
+                    written += count;
+                    if (written > MaxExtractedBytes)
+                    {
+                        throw new EntryListInstallException("Client bundle exceeds the extraction size limit (possible zip bomb).", "verify");
+                    }
+                }));
             }
 
             if (sw.ElapsedMilliseconds - lastMs >= 250)

@@ -288,7 +288,9 @@ public sealed class EntryListClient
         [JsonPropertyName("pack_id")] public string? PackId { get; set; }
         [JsonPropertyName("pack_size")] public long PackSize { get; set; }
         [JsonPropertyName("session_id")] public string? SessionId { get; set; }
-        [JsonPropertyName("cars")] public List<Car> Cars { get; set; } = [];
+        // A server with no cars configured may send "cars": null; it reads as an empty list.
+        private List<Car> _cars = [];
+        [JsonPropertyName("cars")] public List<Car> Cars { get => _cars; set => _cars = value ?? []; }
     }
 
     public sealed class CarDownload

@@ -130,21 +130,21 @@ public static class EntryListInstaller
             }
             string? dir = Path.GetDirectoryName(outPath);
             if (madeDirs.Add(dir!)) Directory.CreateDirectory(dir!);
-            long entryBytes;
             using (var output = new FileStream(outPath, FileMode.Create, FileAccess.Write,
                 FileShare.None, ExtractBufferBytes, FileOptions.SequentialScan))
             {
-                copyTo(output);
-                entryBytes = output.Position;
-            }
-            // The cap counts bytes actually written, not the sizes the archive declares, so a
-            // lying header cannot slip past it; the last entry may overshoot the 8 GiB limit
-            // before the throw.
-            written += entryBytes;
-            if (written > MaxCarExtractedBytes)
-            {
-                throw new EntryListInstallException(
-                    $"{label}: exceeds the extraction size limit (possible zip bomb).", "verify");
+                // The cap counts bytes actually written, not the sizes the archive declares, so a
+                // lying header cannot slip past it; it is checked before every write, so no entry
+                // gets past the 8 GiB limit.
+                copyTo(new GuardedWriteStream(output, count =>
+                {
+                    written += count;
+                    if (written > MaxCarExtractedBytes)
+                    {
+                        throw new EntryListInstallException(
+                            $"{label}: exceeds the extraction size limit (possible zip bomb).", "verify");
+                    }
+                }));
             }
 
             // Report progress at most every 250 ms.

@@ -89,7 +89,7 @@ public static class InstallActions
                     Id = $"server-{kindName}-{folder}",
                     Name = folder,
                     Kind = kindName,
-                    InstalledAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                    InstalledAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                     Paths = new() { $"content/{(track ? "tracks" : "cars")}/{folder}" },
                     FileCount = fileCount,
                 });

@@ -67,7 +67,9 @@ namespace WelteVia.Services
         {
             if (Find<EntryListSpaceException>(e) is { } space)
                 return NotEnoughSpace(space.Path, space.NeededBytes, space.FreeBytes, e.Message);
-            if (Find<OperationCanceledException>(e) != null)
+            // HttpClient's own timeout is a cancellation wrapping a TimeoutException: a stall, not
+            // the user.
+            if (Find<OperationCanceledException>(e) != null && Find<TimeoutException>(e) == null)
                 return new InstallFailure(Cancelled, "Cancelled.", e.Message);
             if (Find<EntryListCodedException>(e) is { } coded)
                 return new InstallFailure(coded.Code, coded.Message, Describe(e), HttpStatus: coded.HttpStatus);

@@ -56,18 +56,19 @@ public static class ModRegistry
         PropertyNameCaseInsensitive = true,
     };
 
-    public static List<ModRecord> Load()
+    public static List<ModRecord> Load(bool forWrite = false)
     {
         lock (Gate)
         {
             try
             {
-                // A missing, unreadable or malformed file yields an empty list instead of
-                // throwing; a later Save will then overwrite whatever was on disk.
+                // A missing file yields an empty list. An unreadable or malformed one does too for
+                // readers, but Add and Remove get the error: their Save would overwrite every
+                // record they could not read.
                 if (File.Exists(RegistryPath))
                     return JsonSerializer.Deserialize<List<ModRecord>>(File.ReadAllText(RegistryPath), JsonOpts) ?? new();
             }
-            catch (Exception ex) { System.Diagnostics.Trace.WriteLine("[mods] load failed: " + ex.Message); }
+            catch (Exception ex) when (!forWrite) { System.Diagnostics.Trace.WriteLine("[mods] load failed: " + ex.Message); }
             return new();
         }
     }
@@ -80,11 +81,10 @@ public static class ModRegistry
         try
         {
             Directory.CreateDirectory(Dir);
-            // Failures are only traced, so a caller has no way to tell the record was not
-            // persisted.
+            // Failures are traced and rethrown, so the caller learns the record was not persisted.
             File.WriteAllText(RegistryPath, JsonSerializer.Serialize(mods, JsonOpts));
         }
-        catch (Exception ex) { System.Diagnostics.Trace.WriteLine("[mods] save failed: " + ex.Message); }
+        catch (Exception ex) { System.Diagnostics.Trace.WriteLine("[mods] save failed: " + ex.Message); throw; }
     }
 
     public static void Add(ModRecord record)
@@ -93,7 +93,7 @@ public static class ModRegistry
         {
             // Load takes the same lock again; C# monitors are re-entrant, so calling it while Gate
             // is held does not deadlock.
-            var mods = Load();
+            var mods = Load(forWrite: true);
             // Ids compare ordinally and a re-install replaces its old record, so at most one
             // record exists per id and the newest sits at index 0.
             mods.RemoveAll(m => string.Equals(m.Id, record.Id, StringComparison.Ordinal));
@@ -107,12 +107,13 @@ public static class ModRegistry
     {
         lock (Gate)
         {
-            var mods = Load();
+            var mods = Load(forWrite: true);
             // If two records somehow share an id, only the first is removed per call.
             var rec = mods.FirstOrDefault(m => m.Id == id);
             if (rec == null) return false;
 
             var ac = AcPaths.FindAcInstallPath();
+            var restoreFailed = false;
             if (!string.IsNullOrEmpty(ac))
             {
                 // Owned paths are deleted before the backups are moved back, because a backup can
@@ -143,7 +144,11 @@ public static class ModRegistry
                         if (Directory.Exists(b.BackupPath)) Directory.Move(b.BackupPath, path);
                         else File.Move(b.BackupPath, path);
                     }
-                    catch (Exception ex) { System.Diagnostics.Trace.WriteLine($"[mods] restore failed ({b.Path}): {ex.Message}"); }
+                    catch (Exception ex)
+                    {
+                        System.Diagnostics.Trace.WriteLine($"[mods] restore failed ({b.Path}): {ex.Message}");
+                        restoreFailed = true;
+                    }
                 }
             }
 
@@ -152,8 +157,8 @@ public static class ModRegistry
             if (!string.IsNullOrEmpty(ac))
                 CleanEmptyDirs(ac, rec.Paths.Concat(rec.Backups.Select(b => b.Path)));
             // The per-install backup folder goes after the restores, since by then its contents
-            // have been moved back; whatever failed to restore is lost with it.
-            TryDelete(Path.Combine(BackupRoot, rec.Id));
+            // have been moved back; it stays when one failed, so that original is not lost.
+            if (!restoreFailed) TryDelete(Path.Combine(BackupRoot, rec.Id));
             mods.Remove(rec);
             Save(mods);
             return true;

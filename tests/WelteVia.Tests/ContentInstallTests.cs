@@ -40,6 +40,32 @@ public class ContentInstallTests
     }
 
     [Fact]
+    public async Task AnUnreadableModListIsNotOverwrittenByTheNextInstall()
+    {
+        var ac = Directory.CreateTempSubdirectory("wv-ci-").FullName;
+        var registry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            ProductIdentity.LocalDataDirectoryName, "mods.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(registry)!);
+        var before = File.Exists(registry) ? File.ReadAllText(registry) : "[]";
+        const string cutShort = """[{"id":"earlier","paths":["content/cars/earlier"]""";
+        File.WriteAllText(registry, cutShort);
+        using var server = Serve(EntryListJobTests.Zip(Car));
+        try
+        {
+            var result = await InstallActions.InstallContentAsync(InstallActions.ContentKind.Car, "rally_one",
+                server.BaseUrl + "/rally_one.zip", "1.4", ac, null);
+
+            Assert.False(result.Success);
+            Assert.Equal(cutShort, File.ReadAllText(registry));
+        }
+        finally
+        {
+            File.WriteAllText(registry, before);
+            Directory.Delete(ac, true);
+        }
+    }
+
+    [Fact]
     public async Task AnEntryEscapingTheStageIsRefused()
     {
         var root = Directory.CreateTempSubdirectory("wv-ci-").FullName;

@@ -70,10 +70,12 @@ public class EntryListJobTests
         finally { Directory.Delete(ac, true); }
     }
 
-    [Fact]
-    public async Task AManifest404InstallsNothing()
+    [Theory]
+    [InlineData(404, "not here")]
+    [InlineData(200, """{"success":true,"data":{"server_id":"s1","cars":null}}""")]
+    public async Task AManifest404OrWithoutCarsInstallsNothing(int status, string body)
     {
-        using var server = new LocalServer(ctx => LocalServer.Write(ctx, "not here", 404, "text/plain"));
+        using var server = new LocalServer(ctx => LocalServer.Write(ctx, body, status));
         var ac = Directory.CreateTempSubdirectory("wv-el-").FullName;
         try
         {
@@ -86,6 +88,16 @@ public class EntryListJobTests
             Assert.False(Directory.Exists(Path.Combine(ac, "content")));
         }
         finally { Directory.Delete(ac, true); }
+    }
+
+    [Fact]
+    public async Task AnHttpTimeoutIsReportedAsANetworkStall_NotAsACancel()
+    {
+        using var server = new LocalServer(_ => Task.Delay(2000));
+        using var http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) };
+        var error = await Assert.ThrowsAnyAsync<OperationCanceledException>(() => http.GetAsync(server.BaseUrl));
+
+        Assert.Equal(InstallFailure.Network, InstallFailure.From(error).Code);
     }
 
     internal static byte[] Zip(params (string Name, string Text)[] entries)
