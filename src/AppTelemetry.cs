@@ -113,7 +113,7 @@ public static class AppTelemetry
             version,
             seq = Interlocked.Increment(ref _seq),
             uptimeSec = UptimeSeconds,
-            sentAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+            sentAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
             app = new AppInfo { Version = AppVersion(), Channel = ProductIdentity.IsCanary ? "canary" : "production", InstallationId = LauncherSettings.GetOrCreateInstallationId() },
             run = new RunInfo { Id = RunId, StartedAt = RunStartedAt },
             data
@@ -412,7 +412,7 @@ public static class AppTelemetry
         Event = "app_start",
         Seq = Interlocked.Increment(ref _seq),
         UptimeSeconds = UptimeSeconds,
-        SentAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+        SentAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
         App = new AppInfo { Version = AppVersion(), Channel = ProductIdentity.IsCanary ? "canary" : "production", InstallationId = LauncherSettings.GetOrCreateInstallationId() },
         Run = new RunInfo { Id = RunId, StartedAt = RunStartedAt },
         System = SystemProfiler.Collect(),
@@ -424,7 +424,7 @@ public static class AppTelemetry
 
     private static readonly string RunId = Guid.NewGuid().ToString();
     private static readonly DateTime ProcessStart = ProcessStartTimeUtc();
-    private static readonly string RunStartedAt = ProcessStart.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+    private static readonly string RunStartedAt = ProcessStart.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
     private static string _launchedBy = "shortcut";
     private static string? _previousVersion;
     private static int? _startupMs;

@@ -42,12 +42,14 @@ public static class ControlsIniWriter
         foreach (var (section, keys) in preset)
             foreach (var (key, value) in keys)
                 updates.Add(new IniPatcher.KeyUpdate(section, key, value));
-        // A failed write is only traced and never thrown, so the caller gets no signal that the
-        // preset was not applied.
+        // A failed write is traced and thrown, so the page learns the preset was not applied.
         if (IniPatcher.SetKeysAtomic(path, updates))
             System.Diagnostics.Trace.WriteLine($"[controls] applied {method} preset → {path}");
         else
+        {
             System.Diagnostics.Trace.WriteLine($"[controls] failed to apply {method} preset → {path}");
+            throw new IOException($"The {method} controls preset could not be written to controls.ini.");
+        }
     }
 
     /// <summary>

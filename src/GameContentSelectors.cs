@@ -162,9 +162,9 @@ public static class GameContentSelectors
         // kept.
         if (v.Length >= 2 && v[0] == '\'' && v[^1] == '\'') return v[1..^1];
         var c = v.IndexOf(';');
-        // An unquoted "Sol ; note" becomes "Sol".
+        // An unquoted "Sol ; note" becomes "Sol", and a quoted "'Pure Sky' ; note" "Pure Sky".
         if (c >= 0) v = v[..c].TrimEnd();
-        return v;
+        return v.Length >= 2 && v[0] == '\'' && v[^1] == '\'' ? v[1..^1] : v;
     }
 
     /// <summary>

@@ -243,7 +243,7 @@ public sealed partial class GameMonitor
         }
 
         /// <summary>(gpu_percent | null, gpu_vram | null) for the monitored process.</summary>
-        public (double? Gpu, long? VramMb) Read()
+        public (double? Gpu, long? VramBytes) Read()
         {
             // Every Read collects a new sample, so the reported rate covers the time since the
             // previous collection.

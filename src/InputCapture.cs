@@ -117,6 +117,10 @@ public static class InputCapture
             hwnd = _windowHandle;
             if ((type == DeviceType.Controller || type == DeviceType.Wheel) && hwnd == IntPtr.Zero)
                 throw new InvalidOperationException("DirectInput capture requires the launcher window to be initialized.");
+            // A capture that started during the wait above is superseded too, before its token
+            // is overwritten and its poll loop would be out of reach.
+            _cts?.Cancel();
+            _tcs?.TrySetResult(null);
             _cts = cts;
             _tcs = tcs;
             _runningTask = Task.Run(() =>

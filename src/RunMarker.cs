@@ -52,7 +52,7 @@ public static class RunMarker
 
             // Fresh marker for this run: no page and no exception yet. Its presence on disk is
             // what marks an unclean exit until End deletes it.
-            _current = new Marker(AppTelemetry.CurrentRunId, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), AppTelemetry.AppVersion(), null, null, null);
+            _current = new Marker(AppTelemetry.CurrentRunId, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture), AppTelemetry.AppVersion(), null, null, null);
             WriteLocked();
         }
 

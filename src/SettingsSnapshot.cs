@@ -100,18 +100,20 @@ public static class SettingsSnapshot
             return;
         }
 
+        var restored = true;
         foreach (var rel in ManagedFiles)
-            Copy(Path.Combine(freeze, Native(rel)), Path.Combine(CfgDir, Native(rel)), rel);
+            restored &= Copy(Path.Combine(freeze, Native(rel)), Path.Combine(CfgDir, Native(rel)), rel);
 
         var sys = SystemCfgDir;
         if (sys is not null)
             foreach (var rel in SystemManagedFiles)
-                Copy(Path.Combine(freeze, "system", Native(rel)), Path.Combine(sys, Native(rel)), "system/" + rel);
+                restored &= Copy(Path.Combine(freeze, "system", Native(rel)), Path.Combine(sys, Native(rel)), "system/" + rel);
 
         try
         {
-            // Deleting after restore makes each snapshot usable once.
-            Directory.Delete(freeze, recursive: true);
+            // Deleting after restore makes each snapshot usable once; it is kept while a file
+            // failed to copy back, so a later Restore can still bring it back.
+            if (restored) Directory.Delete(freeze, recursive: true);
         }
         catch (Exception ex)
         {
@@ -121,19 +123,21 @@ public static class SettingsSnapshot
         Trace.WriteLine("[freeze] settings snapshot restored");
     }
 
-    private static void Copy(string src, string dst, string rel)
+    private static bool Copy(string src, string dst, string rel)
     {
         try
         {
             // Missing sources are skipped silently, and each copy fails on its own so one locked
-            // file does not stop the rest.
-            if (!File.Exists(src)) return;
+            // file does not stop the rest; false only for a copy that failed.
+            if (!File.Exists(src)) return true;
             Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
             File.Copy(src, dst, overwrite: true);
+            return true;
         }
         catch (Exception ex)
         {
             Trace.WriteLine("[freeze] copy " + rel + " failed: " + ex.Message);
+            return false;
         }
     }
 }

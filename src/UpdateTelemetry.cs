@@ -23,7 +23,7 @@ public static class UpdateTelemetry
             {
                 Directory.CreateDirectory(AppTelemetry.DataDir());
                 File.WriteAllText(PendingPath, JsonSerializer.Serialize(new Pending(
-                    version, AppTelemetry.AppVersion(), DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"))));
+                    version, AppTelemetry.AppVersion(), DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture))));
             }
             catch (Exception ex)
             {

@@ -1047,7 +1047,7 @@ public sealed partial class HostBridge
                         result = "failed",
                         mode = "interactive",
                         failReason = LoginFailReason(s.Error),
-                        time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                        time = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                         steamId = Services.SteamHelper.GetCurrentSteamId64(),
                     });
                 }
