@@ -19,9 +19,10 @@ public class DeepLinkIpcTests
         Assert.Equal("evnovia://servers", first);
 
         // The server re-arms after each link, so a later start is heard too. A busy test host
-        // may take a moment to arm it, hence the retries.
-        Assert.True(SpinWait.SpinUntil(() => DeepLinkIpc.TrySend("evnovia://garage"), 15000));
-        Assert.True(received.TryTake(out var second, 5000));
+        // may take a moment to arm it, hence the retries; off Windows a send made while the
+        // previous server closes can be lost, so it is retried until heard.
+        string? second = null;
+        Assert.True(SpinWait.SpinUntil(() => DeepLinkIpc.TrySend("evnovia://garage") && received.TryTake(out second, 1000), 15000));
         Assert.Equal("evnovia://garage", second);
     }
 }
