@@ -46,12 +46,11 @@ public static class CspHealth
         var smartAppControl = SmartAppControlState();
 
         // Loader absent with no readable version means CSP was never set up; loader absent but a
-        // version present means the content stayed and only dwrite.dll went, which is Blocked
-        // when SAC reads "on" and Code Integrity logged the block (SAC deleted it).
-        var state = !loader
-            ? version is null ? Missing : smartAppControl == "on" && WasLoaderBlocked() ? Blocked : LoaderMissing
+        // version present means the content stayed and only dwrite.dll went. Either way, present
+        // or gone, the loader is Blocked when SAC reads "on" and Code Integrity logged a block.
+        var state = !loader && version is null ? Missing
             : smartAppControl == "on" && WasLoaderBlocked() ? Blocked
-            : Ok;
+            : loader ? Ok : LoaderMissing;
 
         return new Status(state, version, build, smartAppControl);
     }
