@@ -64,8 +64,8 @@ public static class CrashDumpTrimmer
                                       s.Type is ThreadList or ModuleList or Exception or SystemInfo or UnloadedModuleList).ToList();
         // A memory list is written only when there is a thread list, because its regions come only
         // from thread stacks.
-        bool hadMemory64 = kept.Any(s => s.Type == ThreadList);
-        int outputStreams = kept.Count + (hadMemory64 ? 1 : 0);
+        bool writesMemoryList = kept.Any(s => s.Type == ThreadList);
+        int outputStreams = kept.Count + (writesMemoryList ? 1 : 0);
         // Header and directory space is reserved first, zero-filled, so that stream data starts
         // after it. The count includes the added memory list.
         var output = new Output(HeaderSize + outputStreams * DirectoryEntrySize);
@@ -151,7 +151,7 @@ public static class CrashDumpTrimmer
 
         // Memory list over the copied stacks: 32-bit count, then
         // {Address, Size, Rva} descriptors of 16 bytes each.
-        if (hadMemory64)
+        if (writesMemoryList)
         {
             // 16 bytes per region after a 4-byte count. Three stacks take 4 + 48 = 52 bytes.
             byte[] memory = new byte[4 + memoryRegions.Count * 16];

@@ -295,9 +295,9 @@ public static class CspVersions
                     if (string.IsNullOrEmpty(version)) return new InstallOutcome(false, "Couldn't read the CSP version.");
                     foreach (var e in archive.Entries.Where(e => !e.IsDirectory))
                     {
-                        var rel2 = InstallRel(Norm(e.Key ?? ""), rootPrefix);
-                        if (rel2 == null) continue;
-                        files.Add(rel2);
+                        var rel = InstallRel(Norm(e.Key ?? ""), rootPrefix);
+                        if (rel == null) continue;
+                        files.Add(rel);
                         // Negative sizes, which some formats report when the size is unknown,
                         // count as zero in the progress total.
                         totalBytes += Math.Max(0, e.Size);
@@ -371,11 +371,11 @@ public static class CspVersions
                 using (var fs = File.OpenRead(archivePath))
                 using (var archive = ArchiveFactory.OpenArchive(fs, new SharpCompress.Readers.ReaderOptions()))
                 {
-                    var mk = archive.Entries.FirstOrDefault(e => !e.IsDirectory &&
+                    var manifest = archive.Entries.FirstOrDefault(e => !e.IsDirectory &&
                         Norm(e.Key ?? "").EndsWith(ManifestRel, StringComparison.OrdinalIgnoreCase));
                     // If the stored archive has no manifest, the root is taken as the top level.
                     // Entries outside extension/ and dwrite.dll are then ignored as usual.
-                    rootPrefix = mk == null ? "" : RootPrefix(Norm(mk.Key!));
+                    rootPrefix = manifest == null ? "" : RootPrefix(Norm(manifest.Key!));
                     foreach (var e in archive.Entries.Where(e => !e.IsDirectory))
                         if (InstallRel(Norm(e.Key ?? ""), rootPrefix) != null) totalBytes += Math.Max(0, e.Size);
                 }
@@ -404,10 +404,10 @@ public static class CspVersions
             // Case-insensitive, because Windows paths are. "Extension/x.ini" in one build and
             // "extension/x.ini" in the next name the same file, and that file must not be deleted.
             var keep = new HashSet<string>(incoming.Files, StringComparer.OrdinalIgnoreCase);
-            foreach (var rel2 in outgoing.Files)
+            foreach (var rel in outgoing.Files)
             {
-                if (keep.Contains(rel2)) continue;
-                var p = Path.Combine(acPath, rel2.Replace('/', '\\'));
+                if (keep.Contains(rel)) continue;
+                var p = Path.Combine(acPath, rel.Replace('/', '\\'));
                 // Only files recorded for the outgoing build are removed, never a whole folder.
                 // The inside-directory check stops a recorded path from reaching outside the game
                 // root.
@@ -430,9 +430,9 @@ public static class CspVersions
         }
         void Write(string key, Action<Stream> copyTo)
         {
-            var rel2 = InstallRel(Norm(key), rootPrefix);  // back under the game root whatever prefix the user nested the archive in
-            if (rel2 == null) return;
-            var dest = Path.Combine(acPath, rel2.Replace('/', '\\'));
+            var rel = InstallRel(Norm(key), rootPrefix);  // back under the game root whatever prefix the user nested the archive in
+            if (rel == null) return;
+            var dest = Path.Combine(acPath, rel.Replace('/', '\\'));
             // Entries whose path would resolve outside the game root are skipped instead of
             // written.
             if (!InstallActions.IsInsideDirectory(dest, acPath)) return; // traversal guard

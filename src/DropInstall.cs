@@ -16,7 +16,7 @@ public static class DropInstall
     public sealed record DropItem(string Type, string Name);
     public sealed record DropResult(bool Success, string? Error, DropItem[] Items, int SkippedFiles);
 
-    private static readonly (string Prefix, string SubDir)[] KnownRoots =
+    private static readonly (string Prefix, string Type)[] KnownRoots =
     {
         ("apps/lua/", "app"),
         ("content/cars/", "car"),

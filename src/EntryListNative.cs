@@ -164,10 +164,10 @@ namespace WelteVia.Services
                 else if (Directory.Exists(dir))
                 {
                     // A directory with several banks offers no single candidate worth proving against.
-                    var one = Directory.GetFiles(dir, "*.bank");
-                    if (one.Length == 1 && seen.Add(one[0])) yield return one[0];
-                    else if (one.Length > 1)
-                        reasons.Add($"{src}/sfx has {one.Length} banks and no {src}.bank");
+                    var banks = Directory.GetFiles(dir, "*.bank");
+                    if (banks.Length == 1 && seen.Add(banks[0])) yield return banks[0];
+                    else if (banks.Length > 1)
+                        reasons.Add($"{src}/sfx has {banks.Length} banks and no {src}.bank");
                 }
                 else reasons.Add($"source car {src} not installed");
             }

@@ -227,7 +227,7 @@ public static class GraphicsPresetWriter
         if (!File.Exists(path)) return null;
         try
         {
-            int? width = null, height = null, refreshOut = null, fullscreen = null;
+            int? width = null, height = null, refresh = null, fullscreen = null;
             bool inVideo = false;
             foreach (string raw in File.ReadAllLines(path))
             {
@@ -247,12 +247,12 @@ public static class GraphicsPresetWriter
                 if (!int.TryParse(val, out int n)) continue;
                 if      (key.Equals("WIDTH",      StringComparison.OrdinalIgnoreCase)) width      = n;
                 else if (key.Equals("HEIGHT",     StringComparison.OrdinalIgnoreCase)) height     = n;
-                else if (key.Equals("REFRESH",    StringComparison.OrdinalIgnoreCase)) refreshOut = n;
+                else if (key.Equals("REFRESH",    StringComparison.OrdinalIgnoreCase)) refresh    = n;
                 else if (key.Equals("FULLSCREEN", StringComparison.OrdinalIgnoreCase)) fullscreen = n;
             }
             // A width under 1024 counts as no saved resolution, e.g. 800x600 returns null; a
             // missing REFRESH becomes 0, which OverrideVideoRes then skips.
-            return width is int w && height is int h && w >= 1024 ? new VideoRes(w, h, refreshOut ?? 0, fullscreen) : (VideoRes?)null;
+            return width is int w && height is int h && w >= 1024 ? new VideoRes(w, h, refresh ?? 0, fullscreen) : (VideoRes?)null;
         }
         catch (Exception ex)
         {

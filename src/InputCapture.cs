@@ -199,7 +199,7 @@ public static class InputCapture
             }
             catch { xi.Add(new DiagSlot(i, false, 0, 0, 0, 0)); }
         }
-        var dNum = new System.Collections.Generic.List<DiagDevice>();
+        var diDevices = new System.Collections.Generic.List<DiagDevice>();
         string? dErr = null;
         try
         {
@@ -225,11 +225,11 @@ public static class InputCapture
             foreach (var inst in all.Values)
             {
                 var (vid, pid) = VidPid(inst.ProductGuid);
-                dNum.Add(new DiagDevice(idx++, inst.InstanceName, inst.ProductName, inst.Type.ToString(), vid, pid, game.Contains(inst.InstanceGuid)));
+                diDevices.Add(new DiagDevice(idx++, inst.InstanceName, inst.ProductName, inst.Type.ToString(), vid, pid, game.Contains(inst.InstanceGuid)));
             }
         }
         catch (Exception ex) { dErr = ex.Message; }
-        return new Diagnostics(xi, dNum, dErr);
+        return new Diagnostics(xi, diDevices, dErr);
     }
 
     // ===================== Implementación =====================

@@ -250,7 +250,7 @@ namespace WelteVia.Services
 
         private static string Describe(Exception e)
         {
-            var sb = new List<string>();
+            var parts = new List<string>();
             for (Exception? c = e; c != null; c = c.InnerException)
             {
                 var part = $"{c.GetType().Name} 0x{c.HResult:X8}";
@@ -259,9 +259,9 @@ namespace WelteVia.Services
                 // The message is included only if it is entirely printable ASCII, so localized or
                 // control-character text is left out of the detail.
                 if (c.Message.All(ch => ch is >= ' ' and <= '~')) part += " \"" + c.Message + "\"";
-                sb.Add(part);
+                parts.Add(part);
             }
-            return string.Join(" <- ", sb);
+            return string.Join(" <- ", parts);
         }
 
         /// <summary>

@@ -472,10 +472,10 @@ public sealed partial class HostBridge
         if (oneDriveBlocker != null)
             throw new InvalidOperationException(oneDriveBlocker);
 
-        string rewrittenEntryList;
+        string raceIniPath;
         try
         {
-            rewrittenEntryList = RaceIniWriter.Write(request);
+            raceIniPath = RaceIniWriter.Write(request);
         }
         catch (Exception ex) when (OneDriveService.ExplainError(ex) is { } oneDriveBlock)
         {
@@ -581,7 +581,7 @@ public sealed partial class HostBridge
         return new
         {
             pid = proc.Id,
-            raceIniPath = rewrittenEntryList,
+            raceIniPath,
             method = "direct",
         };
     }
