@@ -40,7 +40,7 @@ public sealed partial class HostBridge
                     ?? throw new InvalidOperationException("The launcher's own path is unknown."));
                 return null;
             case "app.openExternal":
-                return TryOpenExternal(NotifStr(p, "url"));
+                return TryOpenExternal(OptStr(p, "url"));
 
             // ---------------------------------------------------------------- auth
             case "auth.getState":
@@ -87,7 +87,7 @@ public sealed partial class HostBridge
             case "servers.pingRegion":
                 return await MeasureRegionLatencyAsync(Str(p, "region"));
             case "hub.get":
-                return await _hub.GetJsonAsync(Str(p, "path"), NotifStr(p, "query"));
+                return await _hub.GetJsonAsync(Str(p, "path"), OptStr(p, "query"));
             case "news.list":
                 return await _cms.GetJsonAsync(NewsQuery);
             case "leaderboard.get":
@@ -126,8 +126,8 @@ public sealed partial class HostBridge
             case "content.check":
             {
                 var carIds = StrList(p, "carIds");
-                var trackId = NotifStr(p, "trackId");
-                var details = await ContentVerifier.GetExtendedDetailsAsync(Str(p, "ip"), IntParam(p, "httpPort"), NotifStr(p, "steamId"));
+                var trackId = OptStr(p, "trackId");
+                var details = await ContentVerifier.GetExtendedDetailsAsync(Str(p, "ip"), IntParam(p, "httpPort"), OptStr(p, "steamId"));
                 var local = await Task.Run(() => ContentVerifier.ReadLocal(carIds, trackId));
                 object Item(ContentVerifier.LocalContentEntry? l, ContentVerifier.ContentItem? s) => new
                 {
@@ -151,7 +151,7 @@ public sealed partial class HostBridge
                 var kind = ParseContentKind(p);
                 var id = Str(p, "id");
                 var url = Str(p, "url");
-                var version = NotifStr(p, "version");
+                var version = OptStr(p, "version");
                 var ac = AcPath();
                 // Installs running side by side share one token, so a cancel stops them all.
                 var ct = (_installCts ??= new CancellationTokenSource()).Token;
@@ -175,7 +175,7 @@ public sealed partial class HostBridge
                 EntryListClient.Manifest manifest;
                 try
                 {
-                    manifest = NotifStr(p, "ip") is { } ip
+                    manifest = OptStr(p, "ip") is { } ip
                         ? await _entryList.GetManifestAsync(ip, IntParam(p, "tcpPort"))
                         : await _entryList.GetDefaultManifestAsync();
                 }
@@ -201,7 +201,7 @@ public sealed partial class HostBridge
             case "entrylist.install":
             {
                 _entryList.AuthToken = GetAccessToken();
-                var ip = NotifStr(p, "ip");
+                var ip = OptStr(p, "ip");
                 int? tcpPort = ip == null ? null : IntParam(p, "tcpPort");
                 var job = new EntryListJob(_entryList, _entryListDownloader, AcPath());
                 _entrylistCts?.Cancel();
@@ -360,7 +360,7 @@ public sealed partial class HostBridge
             case "graphics.setPpFilter":
                 return GameContentSelectors.SetPpFilter(Str(p, "name"));
             case "graphics.setWeatherFx":
-                return GameContentSelectors.SetWeatherFx(NotifStr(p, "style"), NotifStr(p, "controller"));
+                return GameContentSelectors.SetWeatherFx(OptStr(p, "style"), OptStr(p, "controller"));
             case "controls.applyPreset":
                 ControlsIniWriter.ApplyPreset(EnumParam<ControlsIniWriter.InputMethod>(p, "method"));
                 return null;
@@ -369,7 +369,7 @@ public sealed partial class HostBridge
             case "input.capture":
             {
                 var device = EnumParam<InputCapture.DeviceType>(p, "device");
-                var mode = NotifStr(p, "wheelMode") == null
+                var mode = OptStr(p, "wheelMode") == null
                     ? InputCapture.WheelCaptureMode.Any
                     : EnumParam<InputCapture.WheelCaptureMode>(p, "wheelMode");
                 var captured = await InputCapture.CaptureNextAsync(device, mode);
@@ -433,9 +433,9 @@ public sealed partial class HostBridge
         return string.IsNullOrEmpty(ac) ? throw new InvalidOperationException("Assetto Corsa install path not found") : ac;
     }
 
-    // NotifStr and Int are the file's own optional readers; these two make a param required.
+    // OptStr and Int are the file's own optional readers; these two make a param required.
     private static string Str(JsonElement p, string name)
-        => NotifStr(p, name) ?? throw new ArgumentException("Missing parameter: " + name);
+        => OptStr(p, name) ?? throw new ArgumentException("Missing parameter: " + name);
 
     private static int IntParam(JsonElement p, string name)
         => Int(p, name) ?? throw new ArgumentException("Missing parameter: " + name);

@@ -1005,8 +1005,8 @@ public sealed partial class HostBridge
             var unseenRequestIds = new List<string>();
             foreach (var n in arr.EnumerateArray())
             {
-                if (NotifStr(n, "type") != "request") continue;
-                var id = NotifStr(n, "id");
+                if (OptStr(n, "type") != "request") continue;
+                var id = OptStr(n, "id");
                 if (!string.IsNullOrEmpty(id)) unseenRequestIds.Add(id);
             }
             _friendToaster?.SeedSeen(unseenRequestIds);
@@ -1021,10 +1021,10 @@ public sealed partial class HostBridge
         {
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("notification", out var n)) return;
-            if (NotifStr(n, "type") != "request") return;
-            var id = NotifStr(n, "id");
+            if (OptStr(n, "type") != "request") return;
+            var id = OptStr(n, "id");
             if (string.IsNullOrEmpty(id)) return;
-            var from = n.TryGetProperty("user", out var user) ? NotifStr(user, "name") : null;
+            var from = n.TryGetProperty("user", out var user) ? OptStr(user, "name") : null;
             _friendToaster?.OnNewRequest(id, from);
         }
         catch (Exception ex) { Trace.WriteLine($"[notif-socket] new parse failed: {ex.Message}"); }
@@ -1302,7 +1302,7 @@ public sealed partial class HostBridge
             AppTelemetry.Emit("subscribe_click", 1, new { kind });
     }
 
-    private static string? NotifStr(JsonElement e, string prop)
+    private static string? OptStr(JsonElement e, string prop)
         => e.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     private void OnAuthChangedForNotifications(AuthService.State s)
@@ -1341,7 +1341,7 @@ public sealed partial class HostBridge
             var names = new System.Collections.Generic.List<string>();
             foreach (var item in arr.EnumerateArray())
             {
-                var fromName = item.TryGetProperty("from", out var f) ? NotifStr(f, "name") : null;
+                var fromName = item.TryGetProperty("from", out var f) ? OptStr(f, "name") : null;
                 names.Add(string.IsNullOrWhiteSpace(fromName) ? "Someone" : fromName!);
             }
 
