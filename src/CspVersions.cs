@@ -468,8 +468,7 @@ public static class CspVersions
             foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))
             {
                 ct.ThrowIfCancellationRequested();
-                var current = entry;
-                Write(current.Key ?? "", os => { using var s = current.OpenEntryStream(); s.CopyTo(os, ExtractBufferBytes); });
+                Write(entry.Key ?? "", os => { using var s = entry.OpenEntryStream(); s.CopyTo(os, ExtractBufferBytes); });
             }
         }
         Emit(true);

@@ -305,10 +305,9 @@ public static class DropInstall
                 {
                     ct.ThrowIfCancellationRequested();
                     if (entry.IsDirectory) continue;
-                    var current = entry;
-                    ExtractEntry(current.Key ?? "", os =>
+                    ExtractEntry(entry.Key ?? "", os =>
                     {
-                        using var input = current.OpenEntryStream()!;
+                        using var input = entry.OpenEntryStream()!;
                         input.CopyTo(os, ExtractBufferBytes);
                     });
                 }

@@ -617,9 +617,7 @@ public static class EntryListBundle
                     continue;
                 }
 
-                var cur = entry;
-                // The entry is copied into a local so the lambda captures this iteration's value.
-                WriteEntry(cur.Key ?? "", os => { using var z = cur.OpenEntryStream(); z.CopyTo(os, BufferBytes); });
+                WriteEntry(entry.Key ?? "", os => { using var z = entry.OpenEntryStream(); z.CopyTo(os, BufferBytes); });
             }
         }
     }

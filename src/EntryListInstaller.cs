@@ -198,11 +198,9 @@ public static class EntryListInstaller
             {
                 ct.ThrowIfCancellationRequested();
                 if (entry.IsDirectory) continue;
-                // Copies the loop variable so the callback reads the entry for this iteration.
-                var current = entry;
                 WriteEntry(entry.Key, os =>
                 {
-                    using var es = current.OpenEntryStream();
+                    using var es = entry.OpenEntryStream();
                     es.CopyTo(os, ExtractBufferBytes);
                 });
             }

@@ -291,9 +291,8 @@ public sealed partial class GameMonitor
             {
                 if (PdhGetFormattedCounterArray(counter, format, ref bufferSize, out var count, buffer) != 0)
                     return list;
-                var ptrSize = IntPtr.Size;
                 // PDH_FMT_COUNTERVALUE_ITEM_W { LPWSTR szName; PDH_FMT_COUNTERVALUE { DWORD CStatus; union/DOUBLE Value; } }
-                var valueOffset = (ptrSize + 7) & ~7;
+                var valueOffset = (IntPtr.Size + 7) & ~7;
                 // Each item is the pointer slot plus 16 bytes of status, padding and double, e.g.
                 // 8 + 16 = 24 bytes on 64-bit.
                 var itemSize = valueOffset + 16;

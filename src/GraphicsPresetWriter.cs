@@ -252,7 +252,7 @@ public static class GraphicsPresetWriter
             }
             // A width under 1024 counts as no saved resolution, e.g. 800x600 returns null; a
             // missing REFRESH becomes 0, which OverrideVideoRes then skips.
-            return width is int w && height is int h && w >= 1024 ? new VideoRes(w, h, refresh ?? 0, fullscreen) : (VideoRes?)null;
+            return width is int w && height is int h && w >= 1024 ? new VideoRes(w, h, refresh ?? 0, fullscreen) : null;
         }
         catch (Exception ex)
         {

@@ -129,7 +129,7 @@ namespace WelteVia
         private void BringToForeground()
         {
             // Before the main window exists, the splash is the window brought forward.
-            var window = MainWindow ?? (Window?)_splash;
+            var window = MainWindow ?? _splash;
             if (window == null)
             {
                 return;

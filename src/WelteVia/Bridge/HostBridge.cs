@@ -659,7 +659,7 @@ public sealed partial class HostBridge
     private void EmitSessionSettings(string acRoot, GameSession session)
     {
         int? Int(string section, string key)
-            => int.TryParse(ReadVideoKey(section, key), out var v) ? v : (int?)null;
+            => int.TryParse(ReadVideoKey(section, key), out var v) ? v : null;
 
         try
         {
