@@ -162,7 +162,7 @@ public static class CrashDumpTrimmer
                 W32(memory, 4 + i * 16 + 8, (uint)memoryRegions[i].Length);
                 W32(memory, 4 + i * 16 + 12, (uint)memoryRegions[i].NewRva);
             }
-            directory.Add((5, memory.Length, output.Append(memory)));
+            directory.Add((MemoryList, memory.Length, output.Append(memory)));
         }
 
         var result = output.ToArray();

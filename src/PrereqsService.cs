@@ -128,9 +128,8 @@ namespace WelteVia.Services
                     && Directory.Exists(Path.Combine(acPath, "content"));
                 int flags = ReadManifestStateFlags(manifest);
 
-                // 128 appears both as a literal and as StateFilesCorrupt. Any of these bits fails
-                // the check even when bit 4 (fully installed) is also set.
-                const int updateFlags = StateUpdateRequired | 128 | StateFilesMissing | StateFilesCorrupt;
+                // Any of these bits fails the check even when bit 4 (fully installed) is also set.
+                const int updateFlags = StateUpdateRequired | StateFilesMissing | StateFilesCorrupt;
                 // All three conditions must hold. For example, flags 4 with the files present
                 // passes, while flags 6 (4|2) fails because bit 2 means an update is pending.
                 if (filesPresent && (flags & StateFullyInstalled) != 0 && (flags & updateFlags) == 0)
@@ -154,7 +153,7 @@ namespace WelteVia.Services
             // Present files with no problem bit set fall through to "still finishing".
             if (filesPresent && (flags & StateUpdateRequired) != 0)
                 return new ItemStatus { Found = false, Path = acPath, Detail = "Assetto Corsa has an update waiting in Steam. Open Steam, let the update finish, then reopen the launcher." };
-            if (filesPresent && (flags & (128 | StateFilesMissing | StateFilesCorrupt)) != 0)
+            if (filesPresent && (flags & (StateFilesMissing | StateFilesCorrupt)) != 0)
                 return new ItemStatus { Found = false, Path = acPath, Detail = "Assetto Corsa has missing or damaged files. In Steam, right-click Assetto Corsa, open Properties, then Installed Files, and choose Verify integrity of game files." };
             if (filesPresent)
                 return new ItemStatus { Found = false, Path = acPath, Detail = "Assetto Corsa is still finishing its Steam install. Let it complete, then reopen the launcher." };
