@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Threading;
-using WelteVia.Services;
 
 namespace WelteVia.Services;
 

@@ -1,28 +1,5 @@
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using System.Collections.Concurrent;
-using System.Runtime;
-using System.Windows.Threading;
-using System.Security;
-using System.Management;
-using System.Security.Principal;
-using System.Collections.ObjectModel;   // ObservableCollection<T>
-using WinForms = System.Windows.Forms;
-using Microsoft.Web.WebView2.Wpf;
-using Microsoft.Web.WebView2.Core;
-using Vortice.DirectInput;
-using DiscordRPC;
-using SocketIOClient;
-using System.Runtime.Versioning;
-using System.Runtime.CompilerServices;
 
 namespace WelteVia.Models
 {
